@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using CylaTo;
+using Xunit;
+
+// The tests share the registry, the form's display and the board stand-in's port.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FlashWriter.Tests
+{
+    /// <summary>
+    /// Starts FormMain the way Program does, from the folder that holds flash.dat, and reaches
+    /// its private members.
+    /// </summary>
+    static class FormAccess
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        public static string Output
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        public static FormMain NewForm()
+        {
+            Environment.CurrentDirectory = Output;
+            FormMain form = new FormMain();
+            form.Show();
+            return form;
+        }
+
+        public static T Get<T>(FormMain form, string name)
+        {
+            return (T)typeof(FormMain).GetField(name, Private).GetValue(form);
+        }
+
+        public static object Call(FormMain form, string name, params object[] args)
+        {
+            return typeof(FormMain).GetMethod(name, Private).Invoke(form, args);
+        }
+
+        /// <summary>
+        /// Pumps the form's messages until the write has finished and Write is enabled again.
+        /// </summary>
+        public static string WaitForWrite(FormMain form)
+        {
+            Button write = Get<Button>(form, "buttonWrite");
+            DateTime deadline = DateTime.Now.AddSeconds(60);
+            while (!write.Enabled && DateTime.Now < deadline)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return Get<Label>(form, "labelMessage").Text;
+        }
+    }
+}
