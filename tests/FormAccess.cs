@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -55,6 +56,42 @@ namespace FlashWriter.Tests
                 Thread.Sleep(10);
             }
             return Get<Label>(form, "labelMessage").Text;
+        }
+    }
+
+    /// <summary>
+    /// Runs stubs/device.py on /dev/ttyUSB0 for one test.
+    /// </summary>
+    sealed class Board : IDisposable
+    {
+        public const string Port = "/dev/ttyUSB0";
+        readonly Process _process;
+        readonly string _capture = Path.GetTempFileName();
+
+        public Board(string modelCode)
+        {
+            string device = Path.Combine(FormAccess.Output, "device.py");
+            _process = Process.Start(new ProcessStartInfo("python3", device + " " + Port + " " + _capture + " " + modelCode) { UseShellExecute = false });
+            for (int i = 0; i < 500 && !File.Exists(Port); i++) Thread.Sleep(10);
+        }
+
+        /// <summary>
+        /// Ends the stand-in and returns every byte it received.
+        /// </summary>
+        public byte[] Stop()
+        {
+            if (!_process.HasExited)
+            {
+                Process.Start("kill", _process.Id.ToString()).WaitForExit();
+                _process.WaitForExit();
+            }
+            return File.ReadAllBytes(_capture);
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            File.Delete(_capture);
         }
     }
 }
