@@ -1,5 +1,8 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using CylaTo.Utility;
 using Xunit;
 using static FlashWriter.Tests.FormAccess;
 
@@ -18,6 +21,79 @@ namespace FlashWriter.Tests
                 Assert.Equal("Emergency Write", Get<ComboBox>(form, "comboBoxWriteMode").Text);
                 form.Close();
             }
+        }
+
+        [Fact]
+        public void ComPort_ChosenPortIsChosenAgainByTheNextStart()
+        {
+            const string port = "/dev/ttyUSB9";
+            Process.Start("ln", "-sf /dev/null " + port).WaitForExit();
+            try
+            {
+                RegUtil.Write("ComPort", string.Empty);
+                using (var form = NewForm())
+                {
+                    Assert.Equal(-1, Get<ComboBox>(form, "comboBoxComPort").SelectedIndex);
+                    Get<ComboBox>(form, "comboBoxComPort").SelectedItem = port;
+                    form.Close();
+                }
+                using (var form = NewForm())
+                {
+                    Assert.Equal(port, Get<ComboBox>(form, "comboBoxComPort").Text);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(port);
+            }
+        }
+
+        [Fact]
+        public void ModelSwitch_SetsTitleAndWriteModes_AndEmptiesHexFile()
+        {
+            using (var form = NewForm())
+            {
+                ComboBox model = Get<ComboBox>(form, "comboBoxModel");
+                ComboBox modes = Get<ComboBox>(form, "comboBoxWriteMode");
+                TextBox hexFile = Get<TextBox>(form, "textBoxHexFile");
+
+                hexFile.Text = "sample.mot";
+                model.SelectedIndex = 0;
+                Assert.Equal("FlashWriter  v1.0.0.0 _ PT-Series", form.Text);
+                Assert.Equal(new[] { "Basic Write", "Emergency Write", "Multi Write" }, modes.Items.Cast<string>());
+                Assert.Equal("", hexFile.Text);
+
+                hexFile.Text = "sample.mhx";
+                model.SelectedIndex = 1;
+                Assert.Equal("FlashWriter  v1.0.0.0 _ NT-Series ", form.Text);
+                Assert.Equal(new[] { "Emergency Write" }, modes.Items.Cast<string>());
+                Assert.Equal("", hexFile.Text);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void HexFileCheck_AcceptsEachFamilysFile_AndRefusesOthers()
+        {
+            string mhx = Path.Combine(Output, "data", "sample.mhx");
+            string mot = Path.Combine(Output, "data", "sample.mot");
+            string oneLine = Path.GetTempFileName();
+            File.WriteAllText(oneLine, "S00600004844521B\n");
+            using (var form = NewForm())
+            {
+                Assert.True((bool)Call(form, "EP_CheckHexFile", mhx));
+                Assert.True((bool)Call(form, "NIS_CheckHexFile", mot));
+
+                // Each family's second line lacks the other's marks.
+                Assert.False((bool)Call(form, "EP_CheckHexFile", mot));
+                Assert.False((bool)Call(form, "NIS_CheckHexFile", mhx));
+
+                Assert.False((bool)Call(form, "EP_CheckHexFile", oneLine));
+                Assert.False((bool)Call(form, "NIS_CheckHexFile", oneLine));
+                form.Close();
+            }
+            File.Delete(oneLine);
         }
     }
 }
