@@ -17,6 +17,7 @@ namespace FlashWriter.Tests
         {
             var form = NewForm();
             Get<ComboBox>(form, "comboBoxComPort").SelectedItem = Board.Port;
+            Assert.Equal(Board.Port, Get<ComboBox>(form, "comboBoxComPort").Text);
             Get<ComboBox>(form, "comboBoxModel").SelectedIndex = model;
             Get<ComboBox>(form, "comboBoxWriteMode").SelectedIndex = 0;
             string path = Path.Combine(Output, "data", file);
