@@ -25,6 +25,14 @@ namespace FlashWriter.Tests
             get { return AppDomain.CurrentDomain.BaseDirectory; }
         }
 
+        /// <summary>
+        /// Path of a sample file under tests/data, as copied to the output.
+        /// </summary>
+        public static string Sample(string file)
+        {
+            return Path.Combine(Output, "data", file);
+        }
+
         public static FormMain NewForm()
         {
             Environment.CurrentDirectory = Output;
@@ -36,6 +44,11 @@ namespace FlashWriter.Tests
         public static T Get<T>(FormMain form, string name)
         {
             return (T)typeof(FormMain).GetField(name, Private).GetValue(form);
+        }
+
+        public static void Set(FormMain form, string name, object value)
+        {
+            typeof(FormMain).GetField(name, Private).SetValue(form, value);
         }
 
         public static object Call(FormMain form, string name, params object[] args)

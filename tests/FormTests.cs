@@ -76,8 +76,8 @@ namespace FlashWriter.Tests
         [Fact]
         public void HexFileCheck_AcceptsEachFamilysFile_AndRefusesOthers()
         {
-            string mhx = Path.Combine(Output, "data", "sample.mhx");
-            string mot = Path.Combine(Output, "data", "sample.mot");
+            string mhx = Sample("sample.mhx");
+            string mot = Sample("sample.mot");
             string oneLine = Path.GetTempFileName();
             File.WriteAllText(oneLine, "S00600004844521B\n");
             using (var form = NewForm())

@@ -20,8 +20,8 @@ namespace FlashWriter.Tests
             Assert.Equal(Board.Port, Get<ComboBox>(form, "comboBoxComPort").Text);
             Get<ComboBox>(form, "comboBoxModel").SelectedIndex = model;
             Get<ComboBox>(form, "comboBoxWriteMode").SelectedIndex = 0;
-            string path = Path.Combine(Output, "data", file);
-            typeof(CylaTo.FormMain).GetField("_filename", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, path);
+            string path = Sample(file);
+            Set(form, "_filename", path);
             Assert.True((bool)Call(form, model == 0 ? "EP_CheckHexFile" : "NIS_CheckHexFile", path));
             Get<Button>(form, "buttonWrite").Enabled = true;
             return form;
@@ -47,7 +47,7 @@ namespace FlashWriter.Tests
                 // The sample's records lie where the form places them: from 0x4000 one after
                 // another, and from 0xFE00 at their own addresses, the rest 0xFF.
                 byte[] image = Enumerable.Repeat((byte)0xFF, 0x10000).ToArray();
-                foreach (string line in File.ReadLines(Path.Combine(Output, "data", "sample.mot")).Where(l => l.StartsWith("S2")))
+                foreach (string line in File.ReadLines(Sample("sample.mot")).Where(l => l.StartsWith("S2")))
                 {
                     byte[] record = Hex(line.Substring(4, line.Length - 6));
                     Array.Copy(record, 3, image, (record[1] << 8) | record[2], record.Length - 3);
@@ -83,7 +83,7 @@ namespace FlashWriter.Tests
                 Assert.Contains(BitConverter.ToString(boot), captured);
 
                 // Block 0 is sent to the file's address 0x8000; block 1, all 0xFF, is not sent.
-                byte[] block = File.ReadLines(Path.Combine(Output, "data", "sample.mhx")).Skip(1).Take(16)
+                byte[] block = File.ReadLines(Sample("sample.mhx")).Skip(1).Take(16)
                     .SelectMany(l => Hex(l.Substring(12, 32))).ToArray();
                 ushort crc = Crc16.ComputeChecksum(block);
                 byte[] expected = new byte[] { 0x08, 0x80, 0x00 }.Concat(block).Concat(new[] { (byte)(crc >> 8), (byte)crc }).ToArray();
