@@ -1572,7 +1572,8 @@ namespace CylaTo
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            if (_WritingFail)
+            // e.Error holds an exception thrown in the work, e.g. by a port that can't be opened.
+            if (_WritingFail || e.Error != null)
             {
                 labelMessage.Text = "Writing Fail";
                 labelMessage.ForeColor = Color.Black;
