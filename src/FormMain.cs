@@ -1687,6 +1687,13 @@ namespace CylaTo
                 return;
             }
 
+            // With no port chosen, serialPort1 would still hold the designer's default name.
+            if (comboBoxComPort.SelectedIndex < 0)
+            {
+                MessageBox.Show("Select a serial port.");
+                return;
+            }
+
             // RunWorkerAsync throws if the worker is busy. Disabling the button below also stops
             // FormMain_KeyDown from starting a second run on Enter.
             backgroundWorker1.RunWorkerAsync();

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -24,7 +25,7 @@ namespace FlashWriter.Tests
         }
 
         [Fact]
-        public void ComPort_ChosenPortIsChosenAgainByTheNextStart()
+        public void ComPort_IsNeededForWrite_AndChosenPortIsChosenAgainByTheNextStart()
         {
             const string port = "/dev/ttyUSB9";
             Process.Start("ln", "-sf /dev/null " + port).WaitForExit();
@@ -32,8 +33,21 @@ namespace FlashWriter.Tests
             {
                 RegUtil.Write("ComPort", string.Empty);
                 using (var form = NewForm())
+                using (var closeBoxes = new Timer { Interval = 500 })
                 {
                     Assert.Equal(-1, Get<ComboBox>(form, "comboBoxComPort").SelectedIndex);
+
+                    // With no port chosen, Write shows a box, which the timer closes, and writes
+                    // nothing.
+                    closeBoxes.Tick += delegate
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) box.Close();
+                    };
+                    closeBoxes.Start();
+                    Get<Button>(form, "buttonWrite").Enabled = true;
+                    Call(form, "buttonWrite_Click", form, System.EventArgs.Empty);
+                    Assert.False(Get<BackgroundWorker>(form, "backgroundWorker1").IsBusy);
+
                     Get<ComboBox>(form, "comboBoxComPort").SelectedItem = port;
                     form.Close();
                 }
