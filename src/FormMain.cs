@@ -1738,6 +1738,7 @@ namespace CylaTo
             }
 
             textBoxHexFile.Text = string.Empty;
+            buttonWrite.Enabled = false;
         }
     }
 }

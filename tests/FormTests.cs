@@ -64,7 +64,7 @@ namespace FlashWriter.Tests
         }
 
         [Fact]
-        public void ModelSwitch_SetsTitleAndWriteModes_AndEmptiesHexFile()
+        public void ModelSwitch_SetsTitleAndWriteModes_AndEmptiesHexFileAndDisablesWrite()
         {
             using (var form = NewForm())
             {
@@ -73,10 +73,12 @@ namespace FlashWriter.Tests
                 TextBox hexFile = Get<TextBox>(form, "textBoxHexFile");
 
                 hexFile.Text = "sample.mot";
+                Get<Button>(form, "buttonWrite").Enabled = true;
                 model.SelectedIndex = 0;
                 Assert.Equal("FlashWriter  v1.0.0.0 _ PT-Series", form.Text);
                 Assert.Equal(new[] { "Basic Write", "Emergency Write", "Multi Write" }, modes.Items.Cast<string>());
                 Assert.Equal("", hexFile.Text);
+                Assert.False(Get<Button>(form, "buttonWrite").Enabled);
 
                 hexFile.Text = "sample.mhx";
                 model.SelectedIndex = 1;
