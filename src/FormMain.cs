@@ -1098,9 +1098,8 @@ namespace CylaTo
                 InitBuff();
                 TxBuff[0] = 0x18;
                 serialPort1.Write(TxBuff, 0, 1);
+                success = CheckRx(200, new Byte[] { 0x11 });
             }
-
-            success = CheckRx(200, new Byte[] { 0x11 });
 
             backgroundWorker1.ReportProgress(11);
 
@@ -1113,9 +1112,8 @@ namespace CylaTo
                 TxBuff[3] = 0x00;
                 TxBuff[4] = 0x00;
                 serialPort1.Write(TxBuff, 0, 5);
+                success = CheckRx(500, new Byte[] { 0x31 });
             }
-
-            success = CheckRx(500, new Byte[] { 0x31 });
 
             backgroundWorker1.ReportProgress(12);
 
@@ -1124,9 +1122,8 @@ namespace CylaTo
                 InitBuff();
                 TxBuff[0] = 0xE8;
                 serialPort1.Write(TxBuff, 0, 1);
+                success = CheckRx(200, new Byte[] { 0x31 });
             }
-
-            success = CheckRx(200, new Byte[] { 0x31 });
 
             backgroundWorker1.ReportProgress(13);
 
