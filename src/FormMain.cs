@@ -1469,13 +1469,17 @@ namespace CylaTo
                 TxBuff[i] = 0;
             }
 
-            RxBuff.Initialize();
-            for (int i = 0; i < RxBuff.Length; i++)
+            // Locked like serialPort1_DataReceived, so a reply byte is never appended mid-reset.
+            lock (RxBuff)
             {
-                RxBuff[i] = 0;
-            }
+                RxBuff.Initialize();
+                for (int i = 0; i < RxBuff.Length; i++)
+                {
+                    RxBuff[i] = 0;
+                }
 
-            _RxCount = 0;
+                _RxCount = 0;
+            }
         }
 
         /// <summary>
@@ -1484,9 +1488,12 @@ namespace CylaTo
         /// </summary>
         private void serialPort1_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
-            int arrayCount = serialPort1.BytesToRead;
-            serialPort1.Read(RxBuff, _RxCount, arrayCount);
-            _RxCount += arrayCount;
+            lock (RxBuff)
+            {
+                int arrayCount = serialPort1.BytesToRead;
+                serialPort1.Read(RxBuff, _RxCount, arrayCount);
+                _RxCount += arrayCount;
+            }
         }
 
         private delegate void CallbackSetLabelText(Label target, string Text, Color color);
