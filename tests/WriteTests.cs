@@ -94,11 +94,11 @@ namespace FlashWriter.Tests
         [Fact]
         public void NTSeries_EmergencyWrite_FailsWhenThePortCantBeOpened()
         {
-            var board = new Board("0000000000");
+            using (var board = new Board("0000000000"))
             using (var form = FormFor(1, "sample.mot"))
             {
                 // Ending the stand-in removes the port's link, so opening it throws in the work.
-                board.Dispose();
+                board.Stop();
                 Call(form, "buttonWrite_Click", form, EventArgs.Empty);
                 Assert.Equal("Writing Fail", WaitForWrite(form));
                 form.Close();
