@@ -1129,7 +1129,7 @@ namespace CylaTo
 
             if (!EP_Command_Erase()) return false;
 
-            if (!EP_Command_BlackCheck()) return false;
+            if (!EP_Command_BlankCheck()) return false;
 
             backgroundWorker1.ReportProgress(14);
 
@@ -1304,7 +1304,7 @@ namespace CylaTo
             return check;
         }
 
-        private bool EP_Command_BlackCheck()
+        private bool EP_Command_BlankCheck()
         {
             bool check = false;
 
