@@ -287,7 +287,7 @@ namespace CylaTo
             this.Name = "FormMain";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Flash Writer";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormMain_FormClosing);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.FormMain_KeyDown);
             this.panel1.ResumeLayout(false);
             this.panel3.ResumeLayout(false);
@@ -1504,7 +1504,7 @@ namespace CylaTo
             target.ForeColor = color;
         }
 
-        private void Form1_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
+        private void FormMain_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
         {
             // Closing is refused while a write runs. The box has only OK, so the close is always
             // cancelled.
