@@ -335,7 +335,7 @@ namespace CylaTo
         private bool NIS_WriteProcess()
         {
             string line1, line2;
-            int CheckSum = 0;
+            int discarded = 0;
             MemoryStream ms1, ms2;
             StreamReader sr1, sr2;
 
@@ -384,9 +384,9 @@ namespace CylaTo
                 // Chars 4–9 of a record hold a three-byte address, data starts at char 10, and the
                 // last character is dropped before decoding. Address becomes the end of this
                 // record's data, e.g. address bytes 01 23 40 with 32 data bytes give 0x012360.
-                value = HexEncoding.GetBytes(line1.Substring(4, 6), out CheckSum);
+                value = HexEncoding.GetBytes(line1.Substring(4, 6), out discarded);
                 line1 = line1.Remove(0, 10);
-                byte[] tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out CheckSum);
+                byte[] tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
                 int Address = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2])) + tmpBuff.Length;
 
@@ -398,10 +398,10 @@ namespace CylaTo
                     line1 = sr1.ReadLine();
                     line2 = sr2.ReadLine();
 
-                    value = HexEncoding.GetBytes(line1.Substring(4, 6), out CheckSum);
+                    value = HexEncoding.GetBytes(line1.Substring(4, 6), out discarded);
                     line1 = line1.Remove(0, 10);
 
-                    tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out CheckSum);
+                    tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
                     Address = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2])) + tmpBuff.Length;
                 }
@@ -439,14 +439,14 @@ namespace CylaTo
                 {
                     line1 = sr1.ReadLine();
                     line2 = sr2.ReadLine();
-                    value = HexEncoding.GetBytes(line1.Substring(4, 6), out CheckSum);
+                    value = HexEncoding.GetBytes(line1.Substring(4, 6), out discarded);
 
                     byte[] value2;
-                    value2 = HexEncoding.GetBytes(line2.Substring(4, 6), out CheckSum);
+                    value2 = HexEncoding.GetBytes(line2.Substring(4, 6), out discarded);
 
                     line1 = line1.Remove(0, 10);
 
-                    tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out CheckSum);
+                    tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
                     iStart = Convert.ToInt32(value2[1]);
 
@@ -497,13 +497,13 @@ namespace CylaTo
                     if (line2 == null)
                         break;
 
-                    value = HexEncoding.GetBytes(line1.Substring(4, 6), out CheckSum);
+                    value = HexEncoding.GetBytes(line1.Substring(4, 6), out discarded);
 
-                    byte[] value2 = HexEncoding.GetBytes(line2.Substring(4, 6), out CheckSum);
+                    byte[] value2 = HexEncoding.GetBytes(line2.Substring(4, 6), out discarded);
 
                     line1 = line1.Remove(0, 10);
 
-                    tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out CheckSum);
+                    tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
                     iStart = Convert.ToInt32(value2[1]);
 
@@ -1199,7 +1199,7 @@ namespace CylaTo
 
             var check = false;
 
-            int AddressIndex = 0;
+            int discarded = 0;
 
             string line;
             // Skips the header line and the earlier blocks' lines. Each data line carries 16 bytes
@@ -1215,7 +1215,7 @@ namespace CylaTo
             {
                 line = textReader.ReadLine();
 
-                byte[] value = HexEncoding.GetBytes(line.Substring(12, 32), out AddressIndex);
+                byte[] value = HexEncoding.GetBytes(line.Substring(12, 32), out discarded);
 
                 for (int n = 0; n < 16; n++)
                 {
@@ -1251,7 +1251,7 @@ namespace CylaTo
 
             InitBuff();
 
-            int AddrIndex = 0;
+            int discarded = 0;
 
             string line;
             textReader.ReadLine();
@@ -1265,7 +1265,7 @@ namespace CylaTo
             {
                 line = textReader.ReadLine();
 
-                byte[] value = HexEncoding.GetBytes(line.Substring(12, 32), out AddrIndex);
+                byte[] value = HexEncoding.GetBytes(line.Substring(12, 32), out discarded);
 
                 for (int n = 0; n < 16; n++)
                 {
@@ -1357,8 +1357,8 @@ namespace CylaTo
                 sr.ReadLine();
                 string line = sr.ReadLine();
 
-                int AddrIndex = 0;
-                byte[] value = HexEncoding.GetBytes(line.Remove(0, 6), out AddrIndex);
+                int discarded = 0;
+                byte[] value = HexEncoding.GetBytes(line.Remove(0, 6), out discarded);
 
                 _Address = value[0] * 256;
                 _Address += value[1];
@@ -1389,8 +1389,8 @@ namespace CylaTo
                 sr.ReadLine();
                 string line = sr.ReadLine();
 
-                int AddrIndex = 0;
-                byte[] value = HexEncoding.GetBytes(line.Remove(0, 6), out AddrIndex);
+                int discarded = 0;
+                byte[] value = HexEncoding.GetBytes(line.Remove(0, 6), out discarded);
 
                 if (value[2] == 0x00)
                 {
@@ -1427,8 +1427,8 @@ namespace CylaTo
                 sr.ReadLine();
                 string line = sr.ReadLine();
 
-                int AddrIndex = 0;
-                byte[] value = HexEncoding.GetBytes(line.Remove(0, 8), out AddrIndex);
+                int discarded = 0;
+                byte[] value = HexEncoding.GetBytes(line.Remove(0, 8), out discarded);
 
                 if (value[2] == 0xFF)
                 {
