@@ -813,7 +813,7 @@ namespace CylaTo
         private void NIS_Command_SendData()
         {
             byte[] DataBuff = new byte[257];
-            byte[] CheckSum = new byte[1];
+            byte[] EndByte = new byte[1];
             int addr = 0x4000;
 
             NIS_Command_SetAddr(addr);
@@ -823,9 +823,9 @@ namespace CylaTo
             {
                 if (addr <= (checkAdd & 0xFF00))
                 {
-                    CheckSum[0] = 0x70;
+                    EndByte[0] = 0x70;
                     Buffer.BlockCopy(DataBuffer, addr, DataBuff, 0, 256);
-                    Buffer.BlockCopy(CheckSum, 0, DataBuff, 256, 1);
+                    Buffer.BlockCopy(EndByte, 0, DataBuff, 256, 1);
 
                     serialPort1.Write(DataBuff, 0, DataBuff.Length);
 
@@ -847,9 +847,9 @@ namespace CylaTo
             {
                 if (addr <= (lastAdd & 0xFFF00))
                 {
-                    CheckSum[0] = 0x70;
+                    EndByte[0] = 0x70;
                     Buffer.BlockCopy(DataBuffer, addr, DataBuff, 0, 256);
-                    Buffer.BlockCopy(CheckSum, 0, DataBuff, 256, 1);
+                    Buffer.BlockCopy(EndByte, 0, DataBuff, 256, 1);
 
                     serialPort1.Write(DataBuff, 0, DataBuff.Length);
 
