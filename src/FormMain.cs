@@ -433,9 +433,9 @@ namespace CylaTo
                 // whatever their own addresses say. An address only decides whether one 0xFF
                 // follows the record. The loop ends after the record whose successor has middle
                 // address byte 0xFE.
-                int iStart = 0;
+                int nextPage = 0;
                 int iEnd = 0x4000;
-                while (iStart != 0xFE)
+                while (nextPage != 0xFE)
                 {
                     line1 = sr1.ReadLine();
                     line2 = sr2.ReadLine();
@@ -448,21 +448,21 @@ namespace CylaTo
 
                     tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
-                    iStart = Convert.ToInt32(value2[1]);
+                    nextPage = Convert.ToInt32(value2[1]);
 
-                    int standardAdd = (Convert.ToInt32(value2[0] * 65536) + Convert.ToInt32(value2[1] * 256) + Convert.ToInt32(value2[2]));
-                    int newAdd = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]) + tmpBuff.Length);
+                    int nextAdd = (Convert.ToInt32(value2[0] * 65536) + Convert.ToInt32(value2[1] * 256) + Convert.ToInt32(value2[2]));
+                    int endAdd = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]) + tmpBuff.Length);
                     // When the next record lies in a 0x??FE?? page, checkAdd becomes the last byte
-                    // of the page holding this record's end, e.g. newAdd 0x8A40 gives 0x8AFF.
+                    // of the page holding this record's end, e.g. endAdd 0x8A40 gives 0x8AFF.
                     // NIS_Command_SendData sends the first region up to that page.
-                    if ((standardAdd & 0xFF00) == 0xFE00)
+                    if ((nextAdd & 0xFF00) == 0xFE00)
                     {
-                        checkAdd = (newAdd & 0xFF00) + 0xFF;
+                        checkAdd = (endAdd & 0xFF00) + 0xFF;
                     }
 
                     // Equal means the next record starts where this one ends. Otherwise exactly
                     // one 0xFF is inserted, however large the gap.
-                    if (newAdd == standardAdd)
+                    if (endAdd == nextAdd)
                     {
                         for (int i = 0; i < tmpBuff.Length; i++)
                         {
@@ -505,10 +505,10 @@ namespace CylaTo
 
                     tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
-                    iStart = Convert.ToInt32(value2[1]);
+                    nextPage = Convert.ToInt32(value2[1]);
 
-                    int standardAdd = (Convert.ToInt32(value2[0] * 65536) + Convert.ToInt32(value2[1] * 256) + Convert.ToInt32(value2[2]));
-                    int newAdd = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]) + tmpBuff.Length);
+                    int nextAdd = (Convert.ToInt32(value2[0] * 65536) + Convert.ToInt32(value2[1] * 256) + Convert.ToInt32(value2[2]));
+                    int endAdd = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]) + tmpBuff.Length);
 
                     int addr = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]));
                     while (addr > iEnd)
@@ -516,7 +516,7 @@ namespace CylaTo
                         DataBuffer[iEnd++] = 0xFF;
                     }
 
-                    if (newAdd == standardAdd)
+                    if (endAdd == nextAdd)
                     {
                         for (int i = 0; i < tmpBuff.Length; i++)
                         {
