@@ -388,7 +388,7 @@ namespace CylaTo
                 line1 = line1.Remove(0, 10);
                 byte[] tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
-                int Address = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2])) + tmpBuff.Length;
+                int Address = (value[0] * 65536 + value[1] * 256 + value[2]) + tmpBuff.Length;
 
                 // Stops once the record after line1 starts with "S8", so Address ends as the end
                 // of the last record before it. If no such line exists, ReadLine returns null,
@@ -403,7 +403,7 @@ namespace CylaTo
 
                     tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
-                    Address = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2])) + tmpBuff.Length;
+                    Address = (value[0] * 65536 + value[1] * 256 + value[2]) + tmpBuff.Length;
                 }
                 // Rounds up to the last byte of that 256-byte page: 0x012360 gives 0x0123FF.
                 lastAdd = (Address & 0xFFF00) + 0xFF;
@@ -448,10 +448,10 @@ namespace CylaTo
 
                     tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
-                    nextPage = Convert.ToInt32(value2[1]);
+                    nextPage = value2[1];
 
-                    int nextAdd = (Convert.ToInt32(value2[0] * 65536) + Convert.ToInt32(value2[1] * 256) + Convert.ToInt32(value2[2]));
-                    int endAdd = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]) + tmpBuff.Length);
+                    int nextAdd = (value2[0] * 65536 + value2[1] * 256 + value2[2]);
+                    int endAdd = (value[0] * 65536 + value[1] * 256 + value[2] + tmpBuff.Length);
                     // When the next record lies in a 0x??FE?? page, checkAdd becomes the last byte
                     // of the page holding this record's end, e.g. endAdd 0x8A40 gives 0x8AFF.
                     // NIS_Command_SendData sends the first region up to that page.
@@ -505,12 +505,12 @@ namespace CylaTo
 
                     tmpBuff = HexEncoding.GetBytes(line1.Substring(0, line1.Length - 1), out discarded);
 
-                    nextPage = Convert.ToInt32(value2[1]);
+                    nextPage = value2[1];
 
-                    int nextAdd = (Convert.ToInt32(value2[0] * 65536) + Convert.ToInt32(value2[1] * 256) + Convert.ToInt32(value2[2]));
-                    int endAdd = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]) + tmpBuff.Length);
+                    int nextAdd = (value2[0] * 65536 + value2[1] * 256 + value2[2]);
+                    int endAdd = (value[0] * 65536 + value[1] * 256 + value[2] + tmpBuff.Length);
 
-                    int addr = (Convert.ToInt32(value[0] * 65536) + Convert.ToInt32(value[1] * 256) + Convert.ToInt32(value[2]));
+                    int addr = (value[0] * 65536 + value[1] * 256 + value[2]);
                     while (addr > iEnd)
                     {
                         DataBuffer[iEnd++] = 0xFF;
@@ -786,7 +786,7 @@ namespace CylaTo
 
             // Uses integer division, e.g. 800 lines give 100. Progress in NIS_Command_SetAddr
             // divides by this, so it must not be 0.
-            TotalBlockNum = Convert.ToInt32(LineCount / 8);
+            TotalBlockNum = LineCount / 8;
 
             NIS_Command_SendData();
 
@@ -870,7 +870,7 @@ namespace CylaTo
             // Spreads 8 to 100 percent over TotalBlockNum calls, e.g. memCount 50 of 100 reports 8
             // + 0.5 × 92 = 54. ProgressBar.Value accepts only 0–100, so memCount must not exceed
             // TotalBlockNum.
-            backgroundWorker1.ReportProgress(8 + Convert.ToInt32(((float)memCount++ / (float)TotalBlockNum) * 92));
+            backgroundWorker1.ReportProgress(8 + Convert.ToInt32(((float)memCount++ / TotalBlockNum) * 92));
 
             InitBuff();
 
@@ -1143,7 +1143,7 @@ namespace CylaTo
 
             // Sixteen lines make one 256-byte block, and the count includes the header line, e.g.
             // 1025 lines give 64 blocks.
-            var l = Convert.ToInt32(n / 16);
+            var l = n / 16;
 
             for (var s = 0; s < l; s++)
             {
@@ -1172,7 +1172,7 @@ namespace CylaTo
                 _AddressCount += 256;
                 _BlockNum += 1;
                 // Spreads 14 to 100 percent across l blocks; block 32 of 64 gives 14 + 43 = 57.
-                backgroundWorker1.ReportProgress(14 + Convert.ToInt32(((float)(_BlockNum) / (float)l) * 86));
+                backgroundWorker1.ReportProgress(14 + Convert.ToInt32(((float)_BlockNum / l) * 86));
             }
             backgroundWorker1.ReportProgress(100);
 
