@@ -1143,9 +1143,9 @@ namespace CylaTo
 
             // Sixteen lines make one 256-byte block, and the count includes the header line, e.g.
             // 1025 lines give 64 blocks.
-            var l = n / 16;
+            var blockCount = n / 16;
 
-            for (var s = 0; s < l; s++)
+            for (var s = 0; s < blockCount; s++)
             {
                 // Rewound for each block because the helpers read from the top and skip blockNum ×
                 // 16 lines.
@@ -1156,8 +1156,8 @@ namespace CylaTo
                 if (EP_CheckNeedBlockData(_BlockNum, sr))
                 {
                     // The device address is _Address plus 256 per block. Convert.ToUInt16 throws
-                    // above 0xFFFF, so _Address + 256 × l must fit in 16 bits; e.g. _Address
-                    // 0x8000 allows 128 blocks.
+                    // above 0xFFFF, so _Address + 256 × blockCount must fit in 16 bits; e.g.
+                    // _Address 0x8000 allows 128 blocks.
                     if (!EP_Command_SetAddr(Convert.ToUInt16(_Address + _AddressCount))) return false;
 
                     sr.DiscardBufferedData();
@@ -1171,8 +1171,8 @@ namespace CylaTo
                 // block's place in the file.
                 _AddressCount += 256;
                 _BlockNum += 1;
-                // Spreads 14 to 100 percent across l blocks; block 32 of 64 gives 14 + 43 = 57.
-                backgroundWorker1.ReportProgress(14 + Convert.ToInt32(((float)_BlockNum / l) * 86));
+                // Spreads 14 to 100 percent across the blocks; block 32 of 64 gives 14 + 43 = 57.
+                backgroundWorker1.ReportProgress(14 + Convert.ToInt32(((float)_BlockNum / blockCount) * 86));
             }
             backgroundWorker1.ReportProgress(100);
 
