@@ -1247,7 +1247,7 @@ namespace CylaTo
             byte[] CheckSumData = new Byte[256];
             byte[] CheckSum = new Byte[2];
 
-            uint sum2 = 0x00;
+            uint byteSum = 0x00;
 
             InitBuff();
 
@@ -1270,7 +1270,7 @@ namespace CylaTo
                 for (int n = 0; n < 16; n++)
                 {
                     CheckSumData[m * 16 + n] = value[n];
-                    sum2 += value[n];
+                    byteSum += value[n];
                 }
             }
 
@@ -1279,7 +1279,7 @@ namespace CylaTo
             CheckSum[0] = Convert.ToByte(sum >> 8);
             CheckSum[1] = Convert.ToByte(sum & 0xFF);
 
-            if (sum2 == 0xFF00 & CheckSum[0] == 0x1A & CheckSum[1] == 0xC7)
+            if (byteSum == 0xFF00 & CheckSum[0] == 0x1A & CheckSum[1] == 0xC7)
             {
                 return false;
             }
