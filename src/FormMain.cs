@@ -1197,8 +1197,6 @@ namespace CylaTo
 
             InitBuff();
 
-            var check = false;
-
             int discarded = 0;
 
             string line;
@@ -1233,9 +1231,7 @@ namespace CylaTo
 
             serialPort1.Write(DataBuff, 0, DataBuff.Length);
 
-            check = CheckRx(300, new Byte[] { 0x31 });
-
-            return check;
+            return CheckRx(300, new Byte[] { 0x31 });
         }
 
         /// <summary>
@@ -1291,23 +1287,17 @@ namespace CylaTo
 
         private bool EP_Command_SetAddr(ushort addr)
         {
-            bool check = false;
-
             InitBuff();
             TxBuff[0] = 0x08;
             TxBuff[1] = Convert.ToByte(addr >> 8);
             TxBuff[2] = Convert.ToByte(addr & 0xFF);
             serialPort1.Write(TxBuff, 0, 3);
 
-            check = CheckRx(100, new Byte[] { 0x30 });
-
-            return check;
+            return CheckRx(100, new Byte[] { 0x30 });
         }
 
         private bool EP_Command_BlankCheck()
         {
-            bool check = false;
-
             InitBuff();
             TxBuff[0] = 0x48;
             TxBuff[1] = 0x10;
@@ -1315,24 +1305,18 @@ namespace CylaTo
 
             serialPort1.Write(TxBuff, 0, 3);
 
-            check = CheckRx(1000, new Byte[] { 0x30, 0x31 });
-
-            return check;
+            return CheckRx(1000, new Byte[] { 0x30, 0x31 });
         }
 
         private bool EP_Command_Erase()
         {
-            bool check = false;
-
             InitBuff();
             TxBuff[0] = 0x38;
             TxBuff[1] = 0x30;
             TxBuff[2] = 0x00;
             serialPort1.Write(TxBuff, 0, 3);
 
-            check = CheckRx(5000, new Byte[] { 0x30, 0x31 });
-
-            return check;
+            return CheckRx(5000, new Byte[] { 0x30, 0x31 });
         }
 
         /// <summary>
@@ -1702,8 +1686,7 @@ namespace CylaTo
             // FormMain_KeyDown from starting a second run on Enter.
             backgroundWorker1.RunWorkerAsync();
 
-            Button p = buttonWrite;
-            p.Enabled = false;
+            buttonWrite.Enabled = false;
             comboBoxComPort.Enabled = false;
             comboBoxModel.Enabled = false;
             buttonFileOpen.Enabled = false;
